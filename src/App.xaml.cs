@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QuaneNor
+{
+    public partial class App : Application
+    {
+    }
+}
