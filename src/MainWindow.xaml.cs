@@ -120,7 +120,14 @@ namespace QuaneNor
 
         private void download_Completed(object sender, AsyncCompletedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo { FileName = LocalDownloadFile() });
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+            }
+            else
+            {
+                Process.Start(new ProcessStartInfo { FileName = LocalDownloadFile() });
+            }
             Application.Current.Shutdown();
         }
 
