@@ -30,6 +30,7 @@ namespace QuaneNor
             if (pname.Length > 1)
             {
                 Application.Current.Shutdown();
+                return;
             }
             pname = Process.GetProcessesByName("QuestViewer");
             if (pname.Length > 0)
