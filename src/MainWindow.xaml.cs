@@ -69,7 +69,7 @@ namespace QuaneNor
             {
             }
 
-            if (curVersion < newVersion && skipVersion < newVersion)
+            if (e.Error == null && curVersion < newVersion && skipVersion < newVersion)
             {
                 ImageAnimation();
                 return;
