@@ -26,16 +26,16 @@ namespace QuaneNor
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            Process[] pname = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
-            if (pname.Length > 1)
+            Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+            if (processes.Length > 1)
             {
                 Application.Current.Shutdown();
                 return;
             }
-            pname = Process.GetProcessesByName("QuestViewer");
-            if (pname.Length > 0)
+            processes = Process.GetProcessesByName("QuestViewer");
+            if (processes.Length > 0)
             {
-                pname[0].Kill();
+                processes[0].Kill();
             }
 
             worker = new BackgroundWorker();
